@@ -47,6 +47,18 @@ namespace Soltedex.Udp.PA_Basic_para
         public uint BaudRate { get; set; }           // 波特率
     }
 
+    public class NetBasicStruct
+    {
+        public string IpAddress { get; set; }        // 本机IP
+        public string Gateway { get; set; }          // 网关
+        public string SubnetMask { get; set; }       // 子网掩码
+        public string Dns { get; set; }              // DNS服务器
+        public string DesIpOrDomain { get; set; }    // 目标IP或域名
+        public WorkMode WorkMode { get; set; }       // 工作模式
+        public bool DhcpEnabled { get; set; }        // DHCP开关
+        public ushort DestinationPort { get; set; }  // 目标端口
+        public ushort LocalPort { get; set; }        // 本地端口
+    }
 
     public class NetAdvanceStruct
     {
@@ -76,5 +88,9 @@ namespace Soltedex.Udp.PA_Basic_para
         public byte ContentType { get; set; }  // 心跳包数据类型
         public ushort Time { get; set; }       // 心跳包发送时间间隔
         public string Content { get; set; }    // 心跳包内容
+    }
+
+    public class WebServerStruct
+    {
     }
 }
