@@ -18,7 +18,7 @@ namespace Soltedex.Udp
         /// 搜索设备功能
         /// 请求码 版本： "www.cdebyte.comwww.cdebyte.com"
         /// </summary>
-        private const string SearchCommand = "www.cdebyte.comwww.cdebyte.com";
+        internal const string SearchCommand = "www.cdebyte.comwww.cdebyte.com";
         private const int HostPort = 1902;
         private const int DevicePort = 1901;
         private readonly UdpHelper udpHelper;

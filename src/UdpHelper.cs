@@ -21,6 +21,11 @@ namespace Soltedex.Udp
         /// </summary>
         static  List<DeviceInfo> foundDevices = new List<DeviceInfo>();
 
+        /// <summary>
+        /// Where every command is sent: the broadcast address unless set.
+        /// </summary>
+        public static IPAddress DeviceAddress { get; set; } = IPAddress.Broadcast;
+
         private readonly string _hostIp;
         private readonly int _hostPort;
         private readonly int _devicePort;
@@ -117,9 +122,9 @@ namespace Soltedex.Udp
             try
             {
                 // 1. 广播发送指令到设备
-                IPEndPoint targetEndPoint = new IPEndPoint(IPAddress.Broadcast, _devicePort);
-                // Every command is broadcast, so any device on the port may reply; the first
-                // datagram wins whoever sent it.
+                IPEndPoint targetEndPoint = new IPEndPoint(DeviceAddress, _devicePort);
+                // Every command goes to DeviceAddress, broadcast by default, so any device on the
+                // port may reply; the first datagram wins whoever sent it.
                 int sent = _udpClient.Send(commandBytes, commandBytes.Length, targetEndPoint);
 
                 // 2. 创建远程端点用于接收数据，初始化为特殊地址
