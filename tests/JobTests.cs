@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Net;
-using Soltedex.Udp.DeviceStandIn;
+using Soltedex.Udp.Stubs;
 using Soltedex.Udp.PA_Basic_para;
 using Soltedex.Udp.PA_Modbus_para;
 using Xunit;
@@ -17,8 +17,8 @@ namespace Soltedex.Udp.Tests
     public class JobTests : IDisposable
     {
         private const string Mac = "02:00:00:00:00:01";
-        private readonly DeviceStandIn.DeviceStandIn device =
-            new DeviceStandIn.DeviceStandIn(IPAddress.Loopback, new byte[] { 2, 0, 0, 0, 0, 1 });
+        private readonly DeviceStandIn device =
+            new DeviceStandIn(IPAddress.Loopback, new byte[] { 2, 0, 0, 0, 0, 1 });
         private readonly UdpBusiness business;
 
         public JobTests()

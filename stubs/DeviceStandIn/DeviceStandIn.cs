@@ -8,7 +8,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 
-namespace Soltedex.Udp.DeviceStandIn
+namespace Soltedex.Udp.Stubs
 {
     public class DeviceStandIn
     {

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Threading;
 
-namespace Soltedex.Udp.DeviceStandIn
+namespace Soltedex.Udp.Stubs
 {
     public static class Program
     {
