@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using Soltedex.Udp.Stubs;
 using Soltedex.Udp.PA_Basic_para;
 using Soltedex.Udp.PA_Modbus_para;
@@ -103,6 +105,18 @@ namespace Soltedex.Udp.Tests
         }
 
         [Fact]
+        public void RefusedWritesThrow()
+        {
+            DeviceInfo found = Search();
+            business.GetDeviceParam(found, out BasicParameter basic, out ModbusParameter modbus);
+            // Another MAC in the written block: the device stores nothing and answers 00.
+            basic.ParamBuffer[2] = 0x7E;
+            modbus.ParamBuffer[2] = 0x7E;
+            Assert.Throws<InvalidOleVariantTypeException>(() => business.SetBasicParam(basic));
+            Assert.Throws<InvalidOperationException>(() => business.SetModbusParam(modbus));
+        }
+
+        [Fact]
         public void BadAddressTextThrowsBeforeSending()
         {
             DeviceInfo found = Search();
@@ -121,9 +135,15 @@ namespace Soltedex.Udp.Tests
     public class HostTests
     {
         [Fact]
-        public void HostIpThatIsNotAnAddressThrows()
+        public void BadHostIpOrHeldPortThrows()
         {
             Assert.Throws<InvalidOperationException>(() => new UdpBusiness("not-an-ip"));
+
+            new UdpHelper("127.0.0.1", 1902, 1901).Dispose(); // frees the port earlier tests hold
+            using (new UdpClient(new IPEndPoint(IPAddress.Loopback, 1902)))
+            {
+                Assert.Throws<InvalidOperationException>(() => new UdpBusiness("127.0.0.1"));
+            }
         }
 
         [Fact]

@@ -61,8 +61,8 @@ namespace Soltedex.Udp.Stubs
                 byte[] reply = null;
                 if (data.SequenceEqual(search))
                     reply = new byte[] { 0xFD, 0x06 }.Concat(_mac).Concat(new[] { Mark, DeviceId }).ToArray();
-                else if (data.Length >= 8 && data[0] == 0xFE && data.Skip(2).Take(6).SequenceEqual(_mac))
-                    reply = Answer(data);
+                else if (data.Length >= 2 && data[0] == 0xFE)
+                    reply = Answer(data, data.Length >= 8 && data.Skip(2).Take(6).SequenceEqual(_mac));
                 if (reply == null)
                     continue;
                 Console.WriteLine($"{sender} {data[0]:X2} {data[1]:X2} ({data.Length} bytes) -> {reply[0]:X2} {reply[1]:X2} ({reply.Length} bytes)");
@@ -70,12 +70,12 @@ namespace Soltedex.Udp.Stubs
             }
         }
 
-        private byte[] Answer(byte[] data)
+        private byte[] Answer(byte[] data, bool forThisMac)
         {
             switch (data[1])
             {
                 case 0x00: // read: the block, with the request's bytes 2..9 in [2..9]
-                    if (data.Length < 10 || data[9] > 1)
+                    if (!forThisMac || data.Length < 10 || data[9] > 1)
                         return null;
                     byte[] block = (byte[])_blocks[data[9]].Clone();
                     block[0] = 0xFE;
@@ -83,13 +83,13 @@ namespace Soltedex.Udp.Stubs
                     Array.Copy(data, 2, block, 2, 8);
                     return block;
                 case 0x01: // write: stored only when it is whole and its CRCs check
-                    bool ok = data.Length >= 10 && data[9] <= 1 && data.Length == _blocks[data[9]].Length
+                    bool ok = forThisMac && data.Length >= 10 && data[9] <= 1 && data.Length == _blocks[data[9]].Length
                         && Crc(data, 10) && Crc(data, 12);
                     if (ok)
                         _blocks[data[9]] = (byte[])data.Clone();
                     return new byte[] { 0xFD, 0x01, (byte)(ok ? 0x01 : 0x00) };
                 case 0x03: // restart
-                    return new byte[] { 0xFD, 0x03 };
+                    return forThisMac ? new byte[] { 0xFD, 0x03 } : null;
                 default:
                     return null;
             }
