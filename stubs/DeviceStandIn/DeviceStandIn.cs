@@ -82,7 +82,7 @@ namespace Soltedex.Udp.Stubs
                     block[1] = 0x0E;
                     Array.Copy(data, 2, block, 2, 8);
                     return block;
-                case 0x01: // write: stored only when it is whole and its CRCs check
+                case 0x01: // write: stored only when it is for this MAC, whole, and its CRCs check
                     bool ok = forThisMac && data.Length >= 10 && data[9] <= 1 && data.Length == _blocks[data[9]].Length
                         && Crc(data, 10) && Crc(data, 12);
                     if (ok)
