@@ -95,16 +95,22 @@ namespace Soltedex.Udp.Stubs
             }
         }
 
-        // The CRC stored low byte first at offset checks the bytes from offset + 2 to the end.
-        private static bool Crc(byte[] block, int offset)
+        // The CRC stored low byte first at offset covers the bytes from offset + 2 to the end.
+        private static ushort CrcAfter(byte[] block, int offset)
         {
-            return BitConverter.ToUInt16(block, offset) == Crc16Modbus.Calculate(block.Skip(offset + 2).ToArray());
+            return Crc16Modbus.Calculate(block.Skip(offset + 2).ToArray());
         }
 
+        private static bool Crc(byte[] block, int offset)
+        {
+            return BitConverter.ToUInt16(block, offset) == CrcAfter(block, offset);
+        }
+
+        // The inner CRC first: the outer one at 10 covers it.
         private static void SetCrcs(byte[] block)
         {
-            BitConverter.GetBytes(Crc16Modbus.Calculate(block.Skip(14).ToArray())).CopyTo(block, 12);
-            BitConverter.GetBytes(Crc16Modbus.Calculate(block.Skip(12).ToArray())).CopyTo(block, 10);
+            BitConverter.GetBytes(CrcAfter(block, 12)).CopyTo(block, 12);
+            BitConverter.GetBytes(CrcAfter(block, 10)).CopyTo(block, 10);
         }
 
         private static byte[] NewBasicBlock()
