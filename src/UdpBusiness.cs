@@ -98,8 +98,9 @@ namespace Soltedex.Udp
             byte temp = buffer[14];
 
             // Offset 14 in the buffer is offset 2 of the checksummed body, where the parser reads
-            // PtclType.
+            // PtclType, then PtclAddressFilter.
             buffer[14] = basicParameter.Func.PtclType;
+            buffer[15] = basicParameter.Func.PtclAddressFilter;
 
             // Offset 28 is body offset 16, where ParseNetBasic starts reading the IP.
             int pos = 28;
@@ -205,7 +206,7 @@ namespace Soltedex.Udp
             // A last reply byte of 01 is taken as success.
             if (resultDto.responseData[resultDto.responseData.Length - 1] != 0x01)
             {
-                throw new InvalidOleVariantTypeException("设备模块参数配置失败");
+                throw new InvalidOperationException("设备模块参数配置失败");
             }
 
         }
@@ -218,11 +219,12 @@ namespace Soltedex.Udp
 
             byte[] param = modbusParameter.ParamBuffer;
 
-            // Mode is always forced to none here, overriding whatever the caller set.
-            modbusParameter.ModbusMode = ModbusMode.MOD_NONE;
-
-            // Byte 18 is body offset 6, after the three ushorts the parser reads.
+            // Fields go back where the parser reads them: byte 14 is body offset 2, after the CRC.
+            Array.Copy(BitConverter.GetBytes(modbusParameter.RtuOutTimes), 0, param, 14, 2);
+            Array.Copy(BitConverter.GetBytes(modbusParameter.AutoRunTimes), 0, param, 16, 2);
             param[18] = (byte)modbusParameter.ModbusMode;
+            param[19] = modbusParameter.StoreTimes;
+            Buffer.BlockCopy(modbusParameter.StoreCode, 0, param, 20, 300);
 
             param[0] = 0xFE;
             param[1] = 0x01;

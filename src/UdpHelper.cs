@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Policy;
+using System.Threading;
 
 namespace Soltedex.Udp
 {
@@ -20,6 +21,10 @@ namespace Soltedex.Udp
         /// Static, so found devices build up across searches and instances until the process ends.
         /// </summary>
         static  List<DeviceInfo> foundDevices = new List<DeviceInfo>();
+        /// <summary>
+        /// Helpers not yet disposed or finalized; the last one to go closes the shared socket.
+        /// </summary>
+        static int _helperCount = 0;
 
         /// <summary>
         /// Where every command is sent: the broadcast address unless set.
@@ -36,6 +41,8 @@ namespace Soltedex.Udp
 
         public UdpHelper(string hostIp, int hostPort, int devicePort)
         {
+            // Counted first: a constructor that throws still runs the finalizer, which uncounts.
+            Interlocked.Increment(ref _helperCount);
             // 验证参数
             if (string.IsNullOrEmpty(hostIp))
                 throw new ArgumentNullException(nameof(hostIp), "主机IP不能为空");
@@ -243,22 +250,23 @@ namespace Soltedex.Udp
                         ParamBytes = data,
                     };
 
-                    // A MAC already in the list keeps its entry; only its IP is refreshed.
-                    if (!IsDuplicate(info))
+                    // A MAC already in the list keeps its entry; only its IP is refreshed. One lock
+                    // covers the check, the add and the loop.
+                    lock (foundDevices)
                     {
-                        lock (foundDevices)
+                        if (!IsDuplicate(info))
                         {
                             foundDevices.Add(info);
                         }
-                    }
-                    else
-                    {
-                        foreach (var device in foundDevices)
+                        else
                         {
-                            if (device.MacAddress == info.MacAddress)
+                            foreach (var device in foundDevices)
                             {
-                                device.IpAddress = info.IpAddress;
-                                device.MacAddress = info.MacAddress;
+                                if (device.MacAddress == info.MacAddress)
+                                {
+                                    device.IpAddress = info.IpAddress;
+                                    device.MacAddress = info.MacAddress;
+                                }
                             }
                         }
                     }
@@ -295,12 +303,13 @@ namespace Soltedex.Udp
         {
             if (!_isDisposed)
             {
+                bool lastHelper = Interlocked.Decrement(ref _helperCount) == 0;
                 if (disposing)
                 {
                     // 释放托管资源
-                    if (_udpClient != null)
+                    if (_udpClient != null && lastHelper)
                     {
-                        // Closing the static socket here also breaks any other UdpHelper using it.
+                        // The socket is static and shared, so only the last helper closes it.
                         _udpClient.Close();
                         _udpClient = null;
                     }

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.InteropServices;
 using Soltedex.Udp.Stubs;
 using Soltedex.Udp.PA_Basic_para;
 using Soltedex.Udp.PA_Modbus_para;
@@ -41,6 +40,8 @@ namespace Soltedex.Udp.Tests
         [Fact]
         public void SearchFindsTheDevice()
         {
+            // Another helper shares the host socket; its Dispose must leave the socket open.
+            using (UdpHelper other = new UdpHelper("127.0.0.1", 1902, 1901)) { other.Init(); }
             DeviceInfo found = Search();
             Assert.Equal(new byte[] { 2, 0, 0, 0, 0, 1 }, found.MacBytes);
             Assert.Equal("0xA5", found.Identifier);
@@ -76,6 +77,7 @@ namespace Soltedex.Udp.Tests
             basic.NetBasic.DesIpOrDomain = "example.org";
             basic.NetBasic.WorkMode = WorkMode.UDPS;
             basic.NetBasic.LocalPort = 4196;
+            basic.ParamBuffer[170] = 0x41; // past the 124 address bytes that a write covers
             business.SetBasicParam(basic);
 
             business.GetDeviceParam(found, out basic, out _);
@@ -84,18 +86,27 @@ namespace Soltedex.Udp.Tests
             Assert.Equal(WorkMode.UDPS, basic.NetBasic.WorkMode);
             Assert.Equal(4196, basic.NetBasic.LocalPort);
             Assert.Equal(8888, basic.NetBasic.DestinationPort);
+            business.SetBasicParam(basic);
         }
 
         [Fact]
-        public void WriteModbusSetsModeNone()
+        public void WriteModbusChangesTheNextRead()
         {
             DeviceInfo found = Search();
             business.GetDeviceParam(found, out _, out ModbusParameter modbus);
+            modbus.ModbusMode = ModbusMode.MOD_STORE;
+            modbus.RtuOutTimes = 300;
+            modbus.AutoRunTimes = 2000;
+            modbus.StoreTimes = 20;
+            modbus.StoreCode[49, 3] = 7;
             business.SetModbusParam(modbus);
 
             business.GetDeviceParam(found, out _, out modbus);
-            Assert.Equal(ModbusMode.MOD_NONE, modbus.ModbusMode);
-            Assert.Equal(200, modbus.RtuOutTimes);
+            Assert.Equal(ModbusMode.MOD_STORE, modbus.ModbusMode);
+            Assert.Equal(300, modbus.RtuOutTimes);
+            Assert.Equal(2000, modbus.AutoRunTimes);
+            Assert.Equal(20, modbus.StoreTimes);
+            Assert.Equal(7, modbus.StoreCode[49, 3]);
         }
 
         [Fact]
@@ -112,7 +123,7 @@ namespace Soltedex.Udp.Tests
             // Another MAC in the written block: the device stores nothing and answers 00.
             basic.ParamBuffer[2] = 0x7E;
             modbus.ParamBuffer[2] = 0x7E;
-            Assert.Throws<InvalidOleVariantTypeException>(() => business.SetBasicParam(basic));
+            Assert.Throws<InvalidOperationException>(() => business.SetBasicParam(basic));
             Assert.Throws<InvalidOperationException>(() => business.SetModbusParam(modbus));
         }
 

@@ -65,7 +65,7 @@ namespace Soltedex.Udp.PA_Basic_para
             byte[] gateway = br.ReadBytes(4);
             byte[] subnetMask = br.ReadBytes(4);
             byte[] dns = br.ReadBytes(4);
-            // Read as 129 bytes but written back as 124; the last five are left as received.
+            // Read as 129 bytes but written back as 124, so only the first 124 are the address.
             byte[] destinationurls = br.ReadBytes(129);
             byte WorkMode = br.ReadByte();
 
@@ -87,7 +87,7 @@ namespace Soltedex.Udp.PA_Basic_para
             netBasicStruct.SubnetMask = String.Format("{0}.{1}.{2}.{3}", subnetMask[0], subnetMask[1], subnetMask[2], subnetMask[3]);
             netBasicStruct.Dns = String.Format("{0}.{1}.{2}.{3}", dns[0], dns[1], dns[2], dns[3]);
             // Trailing zero padding is trimmed from the address text.
-            netBasicStruct.DesIpOrDomain = Encoding.ASCII.GetString(destinationurls).TrimEnd('\0');
+            netBasicStruct.DesIpOrDomain = Encoding.ASCII.GetString(destinationurls, 0, 124).TrimEnd('\0');
 
             netBasicStruct.WorkMode = (WorkMode)WorkMode;
             // Always set true; not read from the reply.
