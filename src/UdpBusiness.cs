@@ -2,8 +2,6 @@ using Soltedex.Udp.PA_Basic_para;
 using Soltedex.Udp.PA_Modbus_para;
 using System;
 using System.Collections.Generic;
-using System.Net;
-using System.Runtime.InteropServices;
 using System.Text;
 
 namespace Soltedex.Udp
@@ -94,8 +92,6 @@ namespace Soltedex.Udp
         {
 
             byte[] buffer = basicParameter.ParamBuffer;
-
-            byte temp = buffer[14];
 
             // Offset 14 in the buffer is offset 2 of the checksummed body, where the parser reads
             // PtclType, then PtclAddressFilter.
@@ -211,8 +207,6 @@ namespace Soltedex.Udp
 
         }
 
-
-        private static bool isSearching = true;
 
         public void SetModbusParam(ModbusParameter modbusParameter)
         {

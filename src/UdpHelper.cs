@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Security.Policy;
 using System.Threading;
 
 namespace Soltedex.Udp
@@ -132,7 +129,7 @@ namespace Soltedex.Udp
                 IPEndPoint targetEndPoint = new IPEndPoint(DeviceAddress, _devicePort);
                 // Every command goes to DeviceAddress, broadcast by default, so any device on the
                 // port may reply; the first datagram wins whoever sent it.
-                int sent = _udpClient.Send(commandBytes, commandBytes.Length, targetEndPoint);
+                _udpClient.Send(commandBytes, commandBytes.Length, targetEndPoint);
 
                 // 2. 创建远程端点用于接收数据，初始化为特殊地址
                 IPEndPoint remoteEndPoint = new IPEndPoint(IPAddress.Any, 0);
