@@ -152,16 +152,16 @@ namespace Soltedex.Udp
             pos += 1;
 
 
-            byte[] dstPort = ConvertToBytes(basicParameter.NetBasic.DestinationPort);
+            byte[] destinationPortBytes = ConvertToBytes(basicParameter.NetBasic.DestinationPort);
 
             // Ports go as four bytes: two zero bytes then the value low byte first, matching
             // ConvertToDecimal on read.
-            Array.Copy(dstPort, 0, buffer, 174, dstPort.Length);
+            Array.Copy(destinationPortBytes, 0, buffer, 174, destinationPortBytes.Length);
 
 
-            byte[] localePort=ConvertToBytes(basicParameter.NetBasic.LocalPort);
+            byte[] localPortBytes=ConvertToBytes(basicParameter.NetBasic.LocalPort);
 
-            Array.Copy(localePort, 0,buffer, 178 , localePort.Length);
+            Array.Copy(localPortBytes, 0,buffer, 178 , localPortBytes.Length);
 
 
             // FE 01 marks the buffer as a write request instead of the FE 0E or FD 0E reply
@@ -188,10 +188,10 @@ namespace Soltedex.Udp
             Array.Copy(buffer, 12, crcBody, 0, crcBody.Length);
 
 
-            ushort len = Crc16Modbus.Calculate(crcBody);
-            byte[] lenBytes = BitConverter.GetBytes(len);
+            ushort outerCrc = Crc16Modbus.Calculate(crcBody);
+            byte[] outerCrcBytes = BitConverter.GetBytes(outerCrc);
 
-            Array.Copy(lenBytes, 0, buffer, 10, 2);
+            Array.Copy(outerCrcBytes, 0, buffer, 10, 2);
 
             Console.WriteLine("配置报文:" +bytesToHexStr(buffer, buffer.Length));
 
@@ -241,10 +241,10 @@ namespace Soltedex.Udp
             Array.Copy(param, 12, crcBody, 0, crcBody.Length);
 
 
-            ushort len = Crc16Modbus.Calculate(crcBody);
-             byte[] lenBytes = BitConverter.GetBytes(len);
+            ushort outerCrc = Crc16Modbus.Calculate(crcBody);
+             byte[] outerCrcBytes = BitConverter.GetBytes(outerCrc);
 
-            Array.Copy(lenBytes, 0, param,10 , 2);
+            Array.Copy(outerCrcBytes, 0, param,10 , 2);
 
             Console.WriteLine("CRC计算:" + bytesToHexStr(crcBody, crcBody.Length));
 

@@ -223,19 +223,19 @@ namespace Soltedex.Udp
                     }
 
                     // 3. 解析MAC地址 (06 00 F4 32 50 4A 03)，6字节的MAC
-                    int mac_index = 2;
+                    int offset = 2;
                     byte[] macBytes = new byte[6];
 
-                    Array.Copy(data, mac_index, macBytes, 0, 6);
+                    Array.Copy(data, offset, macBytes, 0, 6);
                     string macAddress = BitConverter.ToString(macBytes).Replace("-", ":");
-                    mac_index += 6;
+                    offset += 6;
 
-                    byte checkMark = data[mac_index];
+                    byte checkMark = data[offset];
                     string identifier = $"0x{checkMark:X2}";
-                    mac_index += 1;
-                    byte deviceIdByte = data[mac_index];
+                    offset += 1;
+                    byte deviceIdByte = data[offset];
                     ushort deviceId = (ushort)deviceIdByte;
-                    mac_index += 1;
+                    offset += 1;
 
                     DeviceInfo info = new DeviceInfo()
                     {

@@ -66,7 +66,7 @@ namespace Soltedex.Udp.PA_Basic_para
             byte[] dns = br.ReadBytes(4);
             // Read as 129 bytes but written back as 124, so only the first 124 are the address.
             byte[] destinationurls = br.ReadBytes(129);
-            byte WorkMode = br.ReadByte();
+            byte workMode = br.ReadByte();
 
             byte[] destinationport = br.ReadBytes(4);
 
@@ -88,7 +88,7 @@ namespace Soltedex.Udp.PA_Basic_para
             // Trailing zero padding is trimmed from the address text.
             netBasicStruct.DesIpOrDomain = Encoding.ASCII.GetString(destinationurls, 0, 124).TrimEnd('\0');
 
-            netBasicStruct.WorkMode = (WorkMode)WorkMode;
+            netBasicStruct.WorkMode = (WorkMode)workMode;
             // Always set true; not read from the reply.
             netBasicStruct.DhcpEnabled = true;
 
