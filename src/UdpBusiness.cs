@@ -124,12 +124,9 @@ namespace Soltedex.Udp
 
             Array.Copy(dnsBytes, 0, buffer, pos, 4);
 
-            byte[] dn = new byte[4];
-            Array.Copy(buffer, pos, dn, 0, 4);
-
             pos += 4;
 
-            Console.WriteLine(bytesToHexStr(dn,4));
+            Console.WriteLine(bytesToHexStr(dnsBytes,4));
 
             // The address field is written as 124 bytes; a DesIpOrDomain longer than 124 ASCII
             // bytes throws on the copy.
@@ -141,13 +138,9 @@ namespace Soltedex.Udp
 
             Array.Copy(urlBytes, 0, buffer, pos, urlBytes.Length);
 
-            pos += 124;
+            pos += urlBytes.Length;
             Console.WriteLine($"工作模式坐标：{pos}");
-            // After 28 + 16 + 124, pos is 168, so this always writes WorkMode at 173.
-            if (pos != 173)
-            {
-                buffer[173] = (byte)basicParameter.NetBasic.WorkMode;
-            }
+            buffer[173] = (byte)basicParameter.NetBasic.WorkMode;
 
             pos += 1;
 

@@ -44,10 +44,10 @@ namespace Soltedex.Udp
             if (string.IsNullOrEmpty(hostIp))
                 throw new ArgumentNullException(nameof(hostIp), "主机IP不能为空");
 
-            if (hostPort < 1 || hostPort > 65535)
+            if (hostPort < 1 || hostPort > IPEndPoint.MaxPort)
                 throw new ArgumentOutOfRangeException(nameof(hostPort), "端口号必须在1-65535之间");
 
-            if (devicePort < 1 || devicePort > 65535)
+            if (devicePort < 1 || devicePort > IPEndPoint.MaxPort)
                 throw new ArgumentOutOfRangeException(nameof(devicePort), "设备端口号必须在1-65535之间");
 
             _hostIp = hostIp;
@@ -233,8 +233,7 @@ namespace Soltedex.Udp
                     byte checkMark = data[offset];
                     string identifier = $"0x{checkMark:X2}";
                     offset += 1;
-                    byte deviceIdByte = data[offset];
-                    ushort deviceId = (ushort)deviceIdByte;
+                    ushort deviceId = data[offset];
                     offset += 1;
 
                     DeviceInfo info = new DeviceInfo()
