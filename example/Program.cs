@@ -7,7 +7,7 @@ using System.Net;
 namespace Soltedex.Udp.Example
 {
     /// <summary>
-    /// Runs the library's jobs against one device: search, read, and when a new IP is given,
+    /// Runs the library's calls against one device: search, read, and when a new IP is given,
     /// write both blocks, restart and read again.
     /// Arguments: host IP to bind, device address, optional new device IP.
     /// </summary>

@@ -84,7 +84,7 @@ namespace Soltedex.Udp.Stubs
                     return block;
                 case 0x01: // write: stored only when it is for this MAC, whole, and its CRCs check
                     bool ok = forThisMac && data.Length >= 10 && data[9] <= 1 && data.Length == _blocks[data[9]].Length
-                        && Crc(data, 10) && Crc(data, 12);
+                        && CrcMatches(data, 10) && CrcMatches(data, 12);
                     if (ok)
                         _blocks[data[9]] = (byte[])data.Clone();
                     return new byte[] { 0xFD, 0x01, (byte)(ok ? 0x01 : 0x00) };
@@ -101,7 +101,7 @@ namespace Soltedex.Udp.Stubs
             return Crc16Modbus.Calculate(block.Skip(offset + 2).ToArray());
         }
 
-        private static bool Crc(byte[] block, int offset)
+        private static bool CrcMatches(byte[] block, int offset)
         {
             return BitConverter.ToUInt16(block, offset) == CrcAfter(block, offset);
         }

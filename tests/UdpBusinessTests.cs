@@ -13,16 +13,16 @@ using Xunit;
 namespace Soltedex.Udp.Tests
 {
     /// <summary>
-    /// One test a job, through UdpBusiness against a fresh device stand-in on 127.0.0.1.
+    /// One test for each call of UdpBusiness, against a fresh device stand-in on 127.0.0.1.
     /// </summary>
-    public class JobTests : IDisposable
+    public class UdpBusinessTests : IDisposable
     {
         private const string Mac = "02:00:00:00:00:01";
         private readonly DeviceStandIn device =
             new DeviceStandIn(IPAddress.Loopback, new byte[] { 2, 0, 0, 0, 0, 1 });
         private readonly UdpBusiness business;
 
-        public JobTests()
+        public UdpBusinessTests()
         {
             UdpHelper.DeviceAddress = IPAddress.Loopback;
             device.Start();
